@@ -5,6 +5,8 @@ using System.Threading;
 
 namespace calsaza.NET.Connection
 {
+    public delegate void MessageDelegate(string message);
+
     /// <summary>
     /// Holds the I/O images exchanged with the controller and cycles them on a background thread.
     /// The simulation reads the controller's outputs and writes its inputs.

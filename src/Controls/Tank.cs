@@ -19,7 +19,7 @@ namespace calsaza.NET.Controls
     /// </summary>
     class Tank : BaseControl
     {
-        private string conStr = "server=203.0.113.10;port=13306;user id=<db-user>;password=<db-password>;persistsecurityinfo=True;database=calsaza.net; AllowUserVariables=true; allow zero datetime=yes;SslMode=none";
+        private string conStr = ConfigurationManager.ConnectionStrings["calsaza"].ConnectionString;
 
         public float FillAmount { get; set; } = 0.001f;
         public float DrainTubeSurface { get; set; } = 0.001f;
@@ -361,10 +361,10 @@ namespace calsaza.NET.Controls
 
         public override void XmlSerialize(XmlDocument doc, XmlNode xmlNode)
         {
-            xmlNode.AppendChild(Telrifen.Commons.XML.XmlUtil.CreateElement(doc, "FlowAmount", this.FillAmount));
-            xmlNode.AppendChild(Telrifen.Commons.XML.XmlUtil.CreateElement(doc, "MaxLevel", (float)h_max));
-            xmlNode.AppendChild(Telrifen.Commons.XML.XmlUtil.CreateElement(doc, "AmbientTemperature", (float)To));
-            xmlNode.AppendChild(Telrifen.Commons.XML.XmlUtil.CreateElement(doc, "MaxTemperature", (float)Tv_max));
+            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "FlowAmount", this.FillAmount));
+            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "MaxLevel", (float)h_max));
+            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "AmbientTemperature", (float)To));
+            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "MaxTemperature", (float)Tv_max));
             base.XmlSerialize(doc, xmlNode);
         }
     }
