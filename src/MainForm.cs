@@ -42,7 +42,7 @@ namespace calsaza.NET
             disconnect.Click += (s, e) => Disconnect();
             Controls.AddRange(new Control[] { new Label { Text = "Teacher:", Location = new Point(300, 18), Width = 60 }, teacher, connect, disconnect, restart, save, report, messages });
 
-            controller.MessageEvent += message => BeginInvoke((Action)(() => messages.Items.Add(message)));
+            controller.MessageEvent += message => BeginInvoke((Action)(() => ShowMessage(message)));
             timer.Tick += (s, e) =>
             {
                 tank.Run();
@@ -83,8 +83,13 @@ namespace calsaza.NET
             }
             catch (Exception ex)
             {
-                messages.Items.Add(ex.Message);
+                ShowMessage(ex.Message);
             }
+        }
+
+        void ShowMessage(string message)
+        {
+            messages.TopIndex = messages.Items.Add(message);
         }
 
         void Disconnect()
