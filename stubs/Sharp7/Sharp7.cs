@@ -21,7 +21,7 @@ namespace Sharp7
     public class S7Client
     {
         /// <summary>Returned when the connection is missing or broken during a transfer.</summary>
-        public const int ErrTransfer = 1;
+        const int ErrTransfer = 1;
 
         TcpClient tcp;
         NetworkStream stream;

@@ -12,7 +12,7 @@ namespace Kaczm.Commons.XML
     /// </summary>
     public static class XmlUtil
     {
-        public static XmlElement CreateElement(XmlDocument doc, string name, string value)
+        private static XmlElement CreateElement(XmlDocument doc, string name, string value)
         {
             XmlElement element = doc.CreateElement(name);
             element.InnerText = value;
