@@ -1,4 +1,5 @@
 using calsaza.NET.Connection;
+using calsaza.NET.Controls;
 using PlcStandIn;
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,36 @@ namespace calsaza.NET.Tests
 
                 controller.Close();
                 lock (messages) Assert.Equal(new[] { "Connected.", "Disconnected!!!" }, messages);
+            }
+            finally
+            {
+                controller.Close();
+                plc.Stop();
+            }
+        }
+
+        [Fact]
+        public void AStationAtNonZeroOffsetsTradesItsOwnBitsAndWords()
+        {
+            // The second of two stations: digital inputs from bit 8, outputs from bit 6, analog
+            // inputs from byte 4 and its output word at byte 2.
+            var controller = new ConnectionController(16, 12, 4, 2);
+            var tank = new Tank(controller, 0, 0, 8, 4, 6, 2) { Period = 0.1 };
+            var plc = new Plc();
+            plc.Start(IPAddress.Loopback, 102);
+            try
+            {
+                controller.Open("127.0.0.1", 0, 2);
+                // Its heating bit 11 (byte 1, bit 3) at full power (its word at PA 258).
+                plc.SetOutput("PA 1 8");
+                plc.SetOutput("PA 258 108");
+                WaitFor(() => controller.GetWord(2, 0) == 27648 && controller.GetBit(11, false));
+
+                Run(tank, 40);
+                Assert.True(tank.HeatingOn);
+                // Its temperature word at PE 262 rises above the ambient 25 °C (6912).
+                WaitFor(() => (plc.Inputs[262] << 8 | plc.Inputs[263]) > 7400);
+                Assert.Equal(0, plc.Inputs[258] << 8 | plc.Inputs[259]);
             }
             finally
             {

@@ -39,6 +39,12 @@ namespace calsaza.NET.Tests
             var controller = NewController();
             var tank = NewTank(controller);
             var filling = tank.Controls[0] as Valve;
+            // The empty tank's noisy level stays near 0 on every step.
+            for (int i = 0; i < 20; i++)
+            {
+                tank.Run();
+                Assert.True(LevelWord(controller) < 100);
+            }
             filling.OpenRequest = true;
 
             Run(tank, 20);

@@ -72,6 +72,7 @@ namespace calsaza.NET.Controls
             g.DrawEllipse(p, (int)(r.X + (0.5 - size) * r.Width), (int)(r.Y + r.Height * 0.8), (int)(size * r.Width), (int)(0.2 * r.Height));
             g.FillEllipse(b, (int)(r.X + 0.5 * r.Width), (int)(r.Y + r.Height * 0.8), (int)(size * r.Width), (int)(0.2 * r.Height));
             g.DrawEllipse(p, (int)(r.X + 0.5 * r.Width), (int)(r.Y + r.Height * 0.8), (int)(size * r.Width), (int)(0.2 * r.Height));
+            p.Dispose();
 
             // The blade animation advances once per Draw call, so its speed depends on the repaint
             // rate rather than on Run.

@@ -118,7 +118,7 @@ namespace calsaza.NET.Controls
 
             VisualExtensionRectangle = new Rectangle(baseX + 70, baseY + 118, 136, 242);
             Controller = controller;
-            DigOutOffset = 5 + dio;
+            DigOutOffset = 5 + doo;
             try
             {
                 // The station number comes from an argument such as "no=3". A missing argument or
@@ -145,14 +145,14 @@ namespace calsaza.NET.Controls
             bVO = 100000;
 
             base.Run();
-            HeatingOn = Controller.GetBit(DigOutOffset + dio, HeatingOn);
+            HeatingOn = Controller.GetBit(DigOutOffset, HeatingOn);
             Valve filling = Controls[0] as Valve;
             Valve draining = Controls[1] as Valve;
             Mixer mixer = Controls[2] as Mixer;
             // The word scale 0 to 27648 maps linearly to 0 to P_max; for example, 13824 gives 7.5
             // MW.
-            P = P_max * Controller.GetWord(AnOutOffset + aio, origHeatingLevel) / 27648;
-            if (!Controller.GetBit(DigOutOffset + dio, HeatingOn)) P = 0;
+            P = P_max * Controller.GetWord(AnOutOffset + aoo, origHeatingLevel) / 27648;
+            if (!Controller.GetBit(DigOutOffset, HeatingOn)) P = 0;
 
             float F1 = filling.CurrentFlowAmount;
             m += Ts * F1;
@@ -221,18 +221,18 @@ namespace calsaza.NET.Controls
             // Quantise to LevelLeastStep and then add uniform noise of ±half the amplitude. A step
             // of 0 makes the modulo NaN, which breaks the raw value.
             double l = h - h % LevelLeastStep;
-            if (l < 0) l = 0;
             l = l + r.NextDouble() * LevelNoiseAmplitude - 0.5 * LevelNoiseAmplitude;
+            if (l < 0) l = 0;
             double T = Tv - Tv % TemperatureLeastStep;
             T = T + r.NextDouble() * TemperatureNoiseAmplitude - 0.5 * TemperatureNoiseAmplitude;
-            // The full scale 27648 corresponds to a 2 m level or to Tsensor_max °C. Negative
-            // values after the cast are not clamped here; only the upper bound is.
+            // The full scale 27648 corresponds to a 2 m level or to Tsensor_max °C. The noisy level
+            // is kept from going below 0 above; here only the upper bound is clamped.
             ushort L_raw = (ushort)(27648 * (l / 2.0));
             ushort T_raw = (ushort)(27648 * (T / Tsensor_max));
             if (T_raw > 27648) T_raw = 27648;
             if (L_raw > 27648) L_raw = 27648;
-            Controller.SetWord(AnOutOffset + aoo, L_raw);
-            Controller.SetWord(AnOutOffset + 2 + aoo, T_raw);
+            Controller.SetWord(AnOutOffset + aio, L_raw);
+            Controller.SetWord(AnOutOffset + 2 + aio, T_raw);
 
             // Emptying the vessel completely starts a fresh batch and clears the spoiled-batch
             // state.

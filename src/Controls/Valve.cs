@@ -82,15 +82,15 @@ namespace calsaza.NET.Controls
             }
             if (openR)
             {
-                // The integer step is 10/transientTime per Run. A transientTime of 3 gives 3 % per
-                // step; a value above 10 gives 0, and the valve never moves.
-                PercentOpened += (int)(10 / transientTime);
+                // The integer step is 10/transientTime per Run, at most 100. A transientTime of 3
+                // gives 3 % per step, 0 a full step; above 10 it gives 0, and the valve never moves.
+                PercentOpened += (int)Math.Min(100, 10 / transientTime);
                 if (PercentOpened > 100) PercentOpened = 100;
             }
             if (closeR)
             {
 
-                PercentOpened -= (int)(10 / transientTime);
+                PercentOpened -= (int)Math.Min(100, 10 / transientTime);
                 if (PercentOpened < 0) PercentOpened = 0;
             }
 
@@ -149,6 +149,7 @@ namespace calsaza.NET.Controls
             g.DrawLine(p1, r.X, r.Y, r.X + r.Width, r.Y + r.Height);
             g.DrawLine(p1, r.X, r.Y + r.Height, r.X + r.Width, r.Y + r.Height);
             g.DrawLine(p1, r.X + r.Width, r.Y, r.X, r.Y + r.Height);
+            p1.Dispose();
         }
 
         public override string GetReport()
