@@ -16,9 +16,7 @@ namespace calsaza.NET.Controls
     class BaseControl : IXmlSerializable
     {
         public double Period { get; set; }
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private System.Collections.Generic.List<calsaza.NET.Controls.BaseControl> _Controls = new System.Collections.Generic.List<calsaza.NET.Controls.BaseControl>();
-        public System.Collections.Generic.List<calsaza.NET.Controls.BaseControl> Controls { get => _Controls; set => _Controls = value; }
+        public List<BaseControl> Controls { get; set; } = new List<BaseControl>();
 
         /// <summary>
         /// *Název controlu.
@@ -32,12 +30,10 @@ namespace calsaza.NET.Controls
         public int AnInOffset { get; set; }
         public int AnOutOffset { get; set; }
 
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private System.Drawing.Rectangle _VisualExtensionRectangle = default(System.Drawing.Rectangle);
         /// <summary>
         /// *Pro *vizualní* control se musí nastavit.
         /// </summary>
-        public System.Drawing.Rectangle VisualExtensionRectangle { get => _VisualExtensionRectangle; set => _VisualExtensionRectangle = value; }
+        public Rectangle VisualExtensionRectangle { get; set; }
 
 		/// <summary>
 		/// The base implementation only forwards to the children; an override has to call base to
@@ -59,7 +55,7 @@ namespace calsaza.NET.Controls
             }
         }
 
-        public virtual void Draw(System.Drawing.Graphics g)
+        public virtual void Draw(Graphics g)
         {
             foreach (BaseControl control in this.Controls)
             {
