@@ -119,11 +119,11 @@ namespace calsaza.NET.Controls
         {
             if (isClicked(e, VisualExtensionRectangle))
             {
-                if (e.Button == System.Windows.Forms.MouseButtons.Left)
+                if (e.Button == MouseButtons.Left)
                 {
                     Failure = !Failure;
                 }
-                if (e.Button == System.Windows.Forms.MouseButtons.Middle)
+                if (e.Button == MouseButtons.Middle)
                 {
                     // A middle click forces Started directly, but the next Run overwrites it from
                     // the controller unless Failure is set.

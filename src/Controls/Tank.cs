@@ -1,4 +1,5 @@
 using Commons.Domain.Data;
+using Kaczm.Commons.XML;
 using calsaza.NET.Connection;
 using calsaza.NET.DataLayer;
 using calsaza.NET.Domain;
@@ -126,7 +127,6 @@ namespace calsaza.NET.Controls
                 No = Environment.GetCommandLineArgs()
                     .Where(a => a.ToLower()
                     .StartsWith("no"))
-                    .Select(a => a)
                     .FirstOrDefault()
                     .Split(new char[] { '=' })[1];
             }
@@ -342,11 +342,11 @@ namespace calsaza.NET.Controls
             base.HitTest(e);
             if (isClicked(e, VisualExtensionRectangle))
             {
-                if (e.Button == System.Windows.Forms.MouseButtons.Left)
+                if (e.Button == MouseButtons.Left)
                 {
                     Failure = !Failure;
                 }
-                if (e.Button == System.Windows.Forms.MouseButtons.Middle)
+                if (e.Button == MouseButtons.Middle)
                 {
                     HeatingOn = !HeatingOn;
                     // A middle click sets both the heating bit and full power. These are used only
@@ -361,10 +361,10 @@ namespace calsaza.NET.Controls
 
         public override void XmlSerialize(XmlDocument doc, XmlNode xmlNode)
         {
-            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "FlowAmount", this.FillAmount));
-            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "MaxLevel", (float)h_max));
-            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "AmbientTemperature", (float)To));
-            xmlNode.AppendChild(Kaczm.Commons.XML.XmlUtil.CreateElement(doc, "MaxTemperature", (float)Tv_max));
+            xmlNode.AppendChild(XmlUtil.CreateElement(doc, "FlowAmount", this.FillAmount));
+            xmlNode.AppendChild(XmlUtil.CreateElement(doc, "MaxLevel", (float)h_max));
+            xmlNode.AppendChild(XmlUtil.CreateElement(doc, "AmbientTemperature", (float)To));
+            xmlNode.AppendChild(XmlUtil.CreateElement(doc, "MaxTemperature", (float)Tv_max));
             base.XmlSerialize(doc, xmlNode);
         }
     }

@@ -165,11 +165,11 @@ namespace calsaza.NET.Controls
         {
             if (isClicked(e, VisualExtensionRectangle))
             {
-                if (e.Button == System.Windows.Forms.MouseButtons.Left)
+                if (e.Button == MouseButtons.Left)
                 {
                     Failure = !Failure;
                 }
-                if (e.Button == System.Windows.Forms.MouseButtons.Middle)
+                if (e.Button == MouseButtons.Middle)
                 {
                     // A middle click flips the stored requests, but Run overwrites them from the
                     // controller unless the connection is closed.
