@@ -34,10 +34,10 @@ namespace calsaza.NET.Connection
         {
             // The digital sizes are in bits and are rounded up to whole bytes (for example, 10
             // bits need 2 bytes); the analog sizes are in 16-bit words.
-            int anLen = (int)Math.Ceiling((float)digIn / 8);
-            PLCDigitalInputs = new byte[anLen];
-            anLen = (int)Math.Ceiling((float)digOut / 8);
-            PLCDigitalOutputs = new byte[anLen];
+            int digLen = (int)Math.Ceiling((float)digIn / 8);
+            PLCDigitalInputs = new byte[digLen];
+            digLen = (int)Math.Ceiling((float)digOut / 8);
+            PLCDigitalOutputs = new byte[digLen];
             PLCAnalogInputs = new byte[2 * anIn];
             PLCAnalogOutputs = new byte[2 * anOut];
         }
@@ -57,7 +57,7 @@ namespace calsaza.NET.Connection
             if (Result != 0)
             {
                 client = null;
-                throw new Exception("S7 library error " + Result.ToString());
+                throw new Exception("S7 library error " + Result);
             }
             // The flag must be cleared before the thread starts, or a previous Close would stop
             // the new loop at once.
@@ -212,8 +212,7 @@ namespace calsaza.NET.Connection
             if (!isOpened) return defaultVal;
             byte lsB = PLCAnalogOutputs[byteOffset + 1];
             ushort msB = PLCAnalogOutputs[byteOffset];
-            ushort Word = (ushort)(lsB + (msB << 8));
-            return Word;
+            return (ushort)(lsB + (msB << 8));
         }
     }
 }
